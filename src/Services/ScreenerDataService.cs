@@ -175,9 +175,9 @@ public sealed class ScreenerDataService : IScreenerDataService
             // Symbol, ModelName and Direction become "" when the column is absent or NULL, while
             // all other fields stay null. Market always comes from the filter, never from the row.
             results.Add(new ScreenerResult(
-                Symbol: GetString(reader, iSymbol) ?? "",
+                Ticker: GetString(reader, iSymbol) ?? "",
                 Market: filter.Market,
-                ModelName: GetString(reader, iModel) ?? "",
+                Model: GetString(reader, iModel) ?? "",
                 Direction: GetString(reader, iDir) ?? "",
                 InstrumentType: GetString(reader, iInstrumentType),
                 PricePrecision: GetInt(reader, iPricePrecision),
@@ -195,18 +195,18 @@ public sealed class ScreenerDataService : IScreenerDataService
                 Bar1Close: GetDouble(reader, iB1Close),
                 Bar1High: GetDouble(reader, iB1High),
                 Bar1Low: GetDouble(reader, iB1Low),
-                Bar1Extremum: GetDouble(reader, iB1Ext),
+                Bar1ExtremumPrice: GetDouble(reader, iB1Ext),
                 Bar2Date: GetDate(reader, iB2Date),
                 Bar2Open: GetDouble(reader, iB2Open),
                 Bar2Close: GetDouble(reader, iB2Close),
                 Bar2High: GetDouble(reader, iB2High),
                 Bar2Low: GetDouble(reader, iB2Low),
-                Bar2Extremum: GetDouble(reader, iB2Ext),
+                Bar2ExtremumPrice: GetDouble(reader, iB2Ext),
                 LoftLevel: GetDouble(reader, iLoftLevel),
                 MinBreakoutLevel: GetDouble(reader, iMinBreakout),
                 ActualBreakoutDepth: GetDouble(reader, iBreakDepth),
-                TradingDaysBetween: GetDouble(reader, iDays),
-                AtrValue: GetDouble(reader, iAtr),
+                DaysAtLevel: GetDouble(reader, iDays),
+                Atr: GetDouble(reader, iAtr),
                 LoftValue: GetDouble(reader, iLoftValue)));
         }
         // A procedure that returns no rows yields an empty list, not null.

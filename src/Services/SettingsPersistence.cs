@@ -79,9 +79,9 @@ public static class SettingsPersistence
     // Fallback credentials used when a user has not filled dedicated
     // per-account values in Settings. Obfuscated rather than DPAPI-bound
     // so the same login keeps working across machines.
-    private static readonly string FallbackSqlUserId =
+    private static string FallbackSqlUserId =>
         ObfuscatedSecret.Reveal("<OBFUSCATED_FALLBACK_SQL_USER_ID>", 75);
-    private static readonly string FallbackSqlPassword =
+    private static string FallbackSqlPassword =>
         ObfuscatedSecret.Reveal(
             "<OBFUSCATED_FALLBACK_SQL_PASSWORD>", 75);
 

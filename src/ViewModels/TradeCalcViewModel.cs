@@ -231,8 +231,8 @@ public sealed partial class TradeCalcViewModel : ObservableObject
             rrRatio: RrRatio,
             riskDollars: RiskDollars,
             accountType: _accountType,
-            stopLocationIndex: (StopLocation)StopLocationIndex,
-            cfdInstruments: _cfdInstrumentType,
+            stopLocation: (StopLocation)StopLocationIndex,
+            cfdInstrumentType: _cfdInstrumentType,
             leverage: Leverage);
 
         // A null error becomes empty, which keeps HasStopLocationError false.
