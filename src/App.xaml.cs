@@ -167,7 +167,9 @@ public partial class App : System.Windows.Application
         {
             client.BaseAddress = new Uri("https://po-api.screener.example/api/");
             client.Timeout = TimeSpan.FromSeconds(30);
-        });
+        })
+            // The proxy secret is not plain ASCII, which the handler refuses to send unless given an encoding.
+            .ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler { RequestHeaderEncodingSelector = (_, _) => Encoding.UTF8 });
 
         services.AddSingleton<IThemeService, ThemeService>();
         services.AddSingleton<ILicenseService, LicenseService>();
