@@ -1,0 +1,66 @@
+using System.Net;
+using LicenseServerStandIn;
+using Screener.Client.Services;
+using Screener.Client.ViewModels;
+using Xunit;
+
+namespace Screener.Client.Tests;
+
+public sealed class LicenseTests
+{
+    [Fact]
+    public async Task The_licence_gate_shows_the_servers_refusal_and_lets_the_user_retry()
+    {
+        using var server = new LicenseServer(0);
+        var log = new QueryDebugLogService();
+        // The handler as App.BuildServiceProvider configures it, the base address the stand-in's.
+        var handler = new SocketsHttpHandler { RequestHeaderEncodingSelector = (_, _) => System.Text.Encoding.UTF8 };
+        var license = new LicenseService(new ScreenerApiService(new HttpClient(handler) { BaseAddress = server.BaseAddress }, log));
+        var vm = new AuthViewModel(license) { LicenseKey = "SCR-1234 5678" };
+
+        await vm.ConnectCommand.ExecuteAsync(null);
+
+        Assert.True(vm.IsError);
+        Assert.Equal("Licence key not found.", vm.ErrorMessage);
+        Assert.Equal($"GET {server.BaseAddress}scr?lc=SCR-1234%205678\n→ HTTP 200: {{\"error\":\"not found\"}}", vm.DiagnosticInfo);
+        Assert.Contains("[LICENSE] " + vm.DiagnosticInfo, log.Log);
+        Assert.Null(license.CurrentLicense);
+
+        vm.RetryFromErrorCommand.Execute(null);
+        Assert.Equal((true, "SCR-1234 5678", "", 0), (vm.IsIdle, vm.LicenseKey, vm.ErrorMessage, vm.CurrentStep));
+    }
+
+    private sealed class Answer(HttpStatusCode status, string body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body) });
+    }
+
+    private static async Task<LicenseCheckException> Refusal(HttpStatusCode status, string body)
+    {
+        var api = new ScreenerApiService(
+            new HttpClient(new Answer(status, body)) { BaseAddress = new Uri("http://licence.test/api/") },
+            new QueryDebugLogService());
+        return await Assert.ThrowsAsync<LicenseCheckException>(() => api.ValidateLicenseAsync("KEY"));
+    }
+
+    [Fact]
+    public async Task Each_refusal_has_its_reason_and_message()
+    {
+        var cases = new (HttpStatusCode, string, LicenseCheckReason, string)[]
+        {
+            (HttpStatusCode.BadGateway, "", LicenseCheckReason.ServerUnavailable, "The licence server is unavailable (HTTP 502)."),
+            (HttpStatusCode.OK, "null", LicenseCheckReason.EmptyResponse, "The licence server sent an empty answer."),
+            (HttpStatusCode.OK, "{\"error\":\"not found\"}", LicenseCheckReason.NotFound, "Licence key not found."),
+            (HttpStatusCode.OK, "{\"error\":\"expired\"}", LicenseCheckReason.Expired, "This licence has expired."),
+            (HttpStatusCode.OK, "{\"error\":\"not allowed\"}", LicenseCheckReason.NotAllowed, "This licence is not allowed on this computer."),
+            (HttpStatusCode.OK, "{\"error\":\"db down\"}", LicenseCheckReason.ServerError, "The licence server answered: db down"),
+            (HttpStatusCode.OK, "{\"status\":7}", LicenseCheckReason.UnknownStatus, "Unknown licence status: 7"),
+        };
+        foreach (var (status, body, reason, message) in cases)
+        {
+            var ex = await Refusal(status, body);
+            Assert.Equal((reason, message), (ex.Reason, ex.Message));
+        }
+    }
+}
