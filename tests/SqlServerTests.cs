@@ -41,12 +41,12 @@ public sealed class SqlServerTests(SqlServerFixture sql) : IClassFixture<SqlServ
     private static readonly DateTime ScanDay = new(2026, 5, 7);
 
     /// <summary>Built as App.BuildServiceProvider joins them.</summary>
-    private static (ScreenerViewModel Vm, QueryDebugLogService Log) NewScreener()
+    private static (ScreenerViewModel Vm, QueryDebugLogService Log) NewScreener(IDatabaseDiagnosticsService? diagnostics = null)
     {
         var log = new QueryDebugLogService();
         var vm = new ScreenerViewModel(new ScreenerDataService(log),
             new LicenseService(new ScreenerApiService(new HttpClient(), log)),
-            new DatabaseDiagnosticsService(), new TradeCalcViewModel(log)) { ScanDate = ScanDay };
+            diagnostics ?? new DatabaseDiagnosticsService(), new TradeCalcViewModel(log)) { ScanDate = ScanDay };
         return (vm, log);
     }
 
@@ -143,6 +143,19 @@ public sealed class SqlServerTests(SqlServerFixture sql) : IClassFixture<SqlServ
         Assert.NotNull(diagnostics.LastResponseMs);
         Assert.Contains("Table dbo.bars_d1_cfd exists.", lines.Text);
         Assert.EndsWith("Diagnostics complete.", lines.Text);
+    }
+
+    [Fact]
+    public async Task The_status_bar_shows_the_last_server_response_time()
+    {
+        var diagnostics = new DatabaseDiagnosticsService();
+        var (vm, _) = NewScreener(diagnostics);
+        Assert.Equal(("—", "—"), (vm.ServerStatus, vm.LicenseTier));
+
+        await diagnostics.TestConnectionAsync(sql.DataSource, SqlServerFixture.Database, SqlServerFixture.User, "", "", new Lines());
+        vm.RefreshServerStatusDisplay();
+
+        Assert.Equal($"{diagnostics.LastResponseMs} ms", vm.ServerStatus);
     }
 
     [Fact]
