@@ -1,4 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
 using Screener.Client.Models;
 using Screener.Client.Services;
 using Screener.Client.ViewModels;
@@ -17,10 +16,8 @@ public sealed class SqlServerFixture : IDisposable
 
     public SqlServerFixture()
     {
-        var certDir = Environment.GetEnvironmentVariable("SCREENER_SQL_CERT_DIR")
-            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "screener-sql-standin");
         Server = new TdsServer(new ServerOptions(User, "", Database, ["dbo.bars_d1_cfd", "dbo.accounts"], ["dbo.accounts"],
-            X509Certificate2.CreateFromPemFile(Path.Combine(certDir, "localhost.crt"), Path.Combine(certDir, "localhost.key")),
+            ServerOptions.LoadCertificate(),
             MarketData.Load(Path.Combine(AppContext.BaseDirectory, "market-data.csv"))));
         Server.Start();
     }

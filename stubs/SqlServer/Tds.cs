@@ -124,9 +124,7 @@ internal sealed class TokenWriter
 
     public byte[] ToArray() => _buffer.ToArray();
 
-    private void BVarChar(string s) { _w.Write((byte)s.Length); _w.Write(Encoding.Unicode.GetBytes(s)); }
-
-    private void UsVarChar(string s) { _w.Write((ushort)s.Length); _w.Write(Encoding.Unicode.GetBytes(s)); }
+    private static void BVarChar(BinaryWriter w, string s) { w.Write((byte)s.Length); w.Write(Encoding.Unicode.GetBytes(s)); }
 
     /// <summary>A token whose USHORT length precedes its body.</summary>
     private void Sized(byte token, Action<BinaryWriter> body)
@@ -142,8 +140,8 @@ internal sealed class TokenWriter
     public void EnvChange(byte type, string newValue, string oldValue) => Sized(0xE3, w =>
     {
         w.Write(type);
-        w.Write((byte)newValue.Length); w.Write(Encoding.Unicode.GetBytes(newValue));
-        w.Write((byte)oldValue.Length); w.Write(Encoding.Unicode.GetBytes(oldValue));
+        BVarChar(w, newValue);
+        BVarChar(w, oldValue);
     });
 
     public void CollationChange() => Sized(0xE3, w =>
@@ -157,8 +155,7 @@ internal sealed class TokenWriter
     {
         w.Write((byte)1);
         w.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
-        const string name = "Microsoft SQL Server";
-        w.Write((byte)name.Length); w.Write(Encoding.Unicode.GetBytes(name));
+        BVarChar(w, "Microsoft SQL Server");
         w.Write(new byte[] { 16, 0, 0x03, 0xE8 });
     });
 
@@ -168,7 +165,7 @@ internal sealed class TokenWriter
         w.Write(state);
         w.Write(severity);
         w.Write((ushort)message.Length); w.Write(Encoding.Unicode.GetBytes(message));
-        w.Write((byte)server.Length); w.Write(Encoding.Unicode.GetBytes(server));
+        BVarChar(w, server);
         w.Write((byte)0);
         w.Write(1);
     });
@@ -197,7 +194,7 @@ internal sealed class TokenWriter
                 case SqlType.Float: _w.Write((byte)0x6D); _w.Write((byte)8); break;
                 case SqlType.DateTime: _w.Write((byte)0x6F); _w.Write((byte)8); break;
             }
-            BVarChar(c.Name);
+            BVarChar(_w, c.Name);
         }
         long count = 0;
         foreach (var row in rows)
