@@ -72,17 +72,25 @@ public sealed class MarketData
         var model = Arg("@ModelName") as string ?? "ALL";
         var direction = Arg("@Direction") as string ?? "ALL";
         var symbol = Arg("@TargetSymbol") as string;
-        var date = (Arg("@TargetDateTime") ?? Arg("@TargetDate")) as DateTime?;
         var min = Arg("@MinPriceRange") is { } lo ? Convert.ToDouble(lo) : double.MinValue;
         var max = Arg("@MaxPriceRange") is { } hi ? Convert.ToDouble(hi) : double.MaxValue;
+        var minGap = Convert.ToDouble(Arg("@MinGapDays") ?? 0);
 
-        var rows = _rows.Where(r =>
-            Cell(r, "Market") == proc.Market && Cell(r, "Timeframe") == timeframe
-            && (model == "ALL" || Cell(r, "ModelName") == model)
+        DateTime Date(string[] r, string column) => DateTime.Parse(Cell(r, column), CultureInfo.InvariantCulture);
+        var ofTimeframe = _rows.Where(r => Cell(r, "Market") == proc.Market && Cell(r, "Timeframe") == timeframe).ToList();
+        // A NULL date is the latest data the file holds for the market and timeframe.
+        var date = ((Arg("@TargetDateTime") ?? Arg("@TargetDate")) as DateTime?)?.Date
+            ?? ofTimeframe.Select(r => Date(r, "ScanDate")).DefaultIfEmpty().Max();
+        var oldestLevel = Arg("@YearsBack") is { } years ? date.AddYears(-Convert.ToInt32(years)) : DateTime.MinValue;
+
+        var rows = ofTimeframe.Where(r =>
+            (model == "ALL" || Cell(r, "ModelName") == model)
             && (direction == "ALL" || Cell(r, "Direction") == direction)
             && (symbol is null || Cell(r, "Symbol") == symbol)
             && double.Parse(Cell(r, "LevelPrice"), CultureInfo.InvariantCulture) is var level && level >= min && level <= max
-            && (date is null || DateTime.Parse(Cell(r, "ScanDate"), CultureInfo.InvariantCulture) == date.Value.Date));
+            && Date(r, "ScanDate") == date
+            && double.Parse(Cell(r, "TradingDaysBetween"), CultureInfo.InvariantCulture) >= minGap
+            && Date(r, "LevelDate") >= oldestLevel);
 
         var names = _header.Skip(3).Take(verbose < 4 ? ShortColumnCount : int.MaxValue).ToList();
         var columns = names.Select(n => new Column(proc.LuftSpelling && LuftNames.TryGetValue(n, out var l) ? l : n, TypeOf(n))).ToList();

@@ -94,8 +94,6 @@ internal sealed class PreLoginTlsStream(Stream inner) : Stream
 
     public override int Read(byte[] buffer, int offset, int count) => ReadAsync(buffer.AsMemory(offset, count)).AsTask().GetAwaiter().GetResult();
     public override void Write(byte[] buffer, int offset, int count) => WriteAsync(buffer.AsMemory(offset, count)).AsTask().GetAwaiter().GetResult();
-    public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct) => ReadAsync(buffer.AsMemory(offset, count), ct).AsTask();
-    public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken ct) => WriteAsync(buffer.AsMemory(offset, count), ct).AsTask();
     public override void Flush() => inner.Flush();
     public override Task FlushAsync(CancellationToken ct) => inner.FlushAsync(ct);
     public override bool CanRead => true;
@@ -251,7 +249,7 @@ internal sealed class RpcReader(byte[] payload, int offset)
         byte type = Byte();
         switch (type)
         {
-            case 0x26: case 0x68: case 0x6D: case 0x6F: // INTN, BITN, FLTN, DATETIMN
+            case 0x26: case 0x68: case 0x6F: // INTN, BITN, DATETIMN
             {
                 Byte();
                 int len = Byte();
@@ -260,14 +258,13 @@ internal sealed class RpcReader(byte[] payload, int offset)
                 object value = type switch
                 {
                     0x68 => b[0] != 0,
-                    0x6D => len == 8 ? BinaryPrimitives.ReadDoubleLittleEndian(b) : BinaryPrimitives.ReadSingleLittleEndian(b),
                     0x6F => new DateTime(1900, 1, 1).AddDays(BinaryPrimitives.ReadInt32LittleEndian(b))
                                 .AddMilliseconds(BinaryPrimitives.ReadUInt32LittleEndian(b[4..]) / 0.3),
-                    _ => len switch { 1 => b[0], 2 => BinaryPrimitives.ReadInt16LittleEndian(b), 4 => BinaryPrimitives.ReadInt32LittleEndian(b), _ => (object)BinaryPrimitives.ReadInt64LittleEndian(b) },
+                    _ => len == 4 ? (object)BinaryPrimitives.ReadInt32LittleEndian(b) : BinaryPrimitives.ReadInt64LittleEndian(b),
                 };
                 return (name, value);
             }
-            case 0x6A: case 0x6C: // DECIMALN, NUMERICN
+            case 0x6C: // NUMERICN
             {
                 Byte(); Byte();
                 int scale = Byte();
@@ -287,23 +284,11 @@ internal sealed class RpcReader(byte[] payload, int offset)
             }
             case 0xA7: case 0xE7: // BIGVARCHAR, NVARCHAR
             {
-                ushort max = UShort();
+                UShort(); // max length
                 Bytes(5);
-                byte[] data;
-                if (max == 0xFFFF)
-                {
-                    ulong total = BinaryPrimitives.ReadUInt64LittleEndian(Bytes(8));
-                    if (total == ulong.MaxValue) return (name, null);
-                    var chunks = new MemoryStream();
-                    for (uint n; (n = BinaryPrimitives.ReadUInt32LittleEndian(Bytes(4))) != 0;) chunks.Write(Bytes((int)n));
-                    data = chunks.ToArray();
-                }
-                else
-                {
-                    ushort len = UShort();
-                    if (len == 0xFFFF) return (name, null);
-                    data = Bytes(len).ToArray();
-                }
+                ushort len = UShort();
+                if (len == 0xFFFF) return (name, null);
+                var data = Bytes(len).ToArray();
                 return (name, type == 0xE7 ? Encoding.Unicode.GetString(data) : Encoding.Latin1.GetString(data));
             }
             default:
