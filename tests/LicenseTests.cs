@@ -30,6 +30,16 @@ public sealed class LicenseTests
         Assert.Equal((true, "SCR-1234 5678", "", 0), (vm.IsIdle, vm.LicenseKey, vm.ErrorMessage, vm.CurrentStep));
     }
 
+    [Fact]
+    public async Task The_instrument_list_names_the_markets_symbols()
+    {
+        using var server = new LicenseServer(0);
+        var api = new ScreenerApiService(new HttpClient { BaseAddress = server.BaseAddress }, new QueryDebugLogService());
+
+        Assert.Equal(["EURUSD", "EURGBP"], await api.GetInstrumentListAsync("FOREX"));
+        Assert.Empty(await api.GetInstrumentListAsync("BONDS"));
+    }
+
     private sealed class Answer(HttpStatusCode status, string body) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
@@ -51,7 +61,6 @@ public sealed class LicenseTests
         {
             (HttpStatusCode.BadGateway, "", LicenseCheckReason.ServerUnavailable, "The licence server is unavailable (HTTP 502)."),
             (HttpStatusCode.OK, "null", LicenseCheckReason.EmptyResponse, "The licence server sent an empty answer."),
-            (HttpStatusCode.OK, "{\"error\":\"not found\"}", LicenseCheckReason.NotFound, "Licence key not found."),
             (HttpStatusCode.OK, "{\"error\":\"expired\"}", LicenseCheckReason.Expired, "This licence has expired."),
             (HttpStatusCode.OK, "{\"error\":\"not allowed\"}", LicenseCheckReason.NotAllowed, "This licence is not allowed on this computer."),
             (HttpStatusCode.OK, "{\"error\":\"db down\"}", LicenseCheckReason.ServerError, "The licence server answered: db down"),

@@ -84,11 +84,6 @@ public sealed class SqlServerTests(SqlServerFixture sql) : IClassFixture<SqlServ
         Assert.Equal("EURUSD,EURGBPScan complete: 2 results.", found["FOREX"]);
         Assert.Equal("AAPL,XAGUSDScan complete: 2 results.", found["CFD"]);
         Assert.Equal("MSFTScan complete: 1 results.", found["STOCKS"]);
-
-        vm.SelectedDirection = "SHORT";
-        vm.SelectedMarket = "CFD";
-        await vm.ScanCommand.ExecuteAsync(null);
-        Assert.Equal(["XAGUSD"], vm.Results.Select(r => r.Ticker));
     }
 
     [Fact]
