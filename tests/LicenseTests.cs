@@ -31,6 +31,28 @@ public sealed class LicenseTests
     }
 
     [Fact]
+    public async Task Cancel_returns_the_licence_gate_to_the_key_input()
+    {
+        // A listener of the test's own that takes the connection and never answers.
+        var silent = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            var handler = new SocketsHttpHandler { RequestHeaderEncodingSelector = (_, _) => System.Text.Encoding.UTF8 };
+            var http = new HttpClient(handler) { BaseAddress = new Uri($"http://{silent.LocalEndpoint}/api/") };
+            var vm = new AuthViewModel(new LicenseService(new ScreenerApiService(http, new QueryDebugLogService()))) { LicenseKey = "SCR-1234 5678" };
+
+            var connect = vm.ConnectCommand.ExecuteAsync(null);
+            Assert.True(vm.IsConnecting);
+            vm.ConnectCancelCommand.Execute(null);
+            await connect;
+
+            Assert.Equal((true, "SCR-1234 5678", 0), (vm.IsIdle, vm.LicenseKey, vm.CurrentStep));
+        }
+        finally { silent.Stop(); }
+    }
+
+    [Fact]
     public async Task The_instrument_list_names_the_markets_symbols()
     {
         using var server = new LicenseServer(0);

@@ -97,15 +97,16 @@ public sealed partial class AuthViewModel : ObservableObject
             StepMessage = Loc.Get("Auth_StepMsgReady");
             State = AuthState.Success;
             // The 600 ms pause keeps the Success state on screen before AuthSucceeded fires.
-            // Cancelling during the pause skips the event but leaves State at Success.
+            // Cancelling during the pause skips the event and returns to Idle.
             await Task.Delay(600, ct);
             AuthSucceeded?.Invoke();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation is rethrown without resetting State, so it stays at Connecting or
-            // Success rather than Error.
-            throw;
+            // A cancel the user asked for returns to the key input, keeping the key, as Retry
+            // does. Other cancellations (the HTTP client's timeout) end in the error state below.
+            CurrentStep = 0;
+            State = AuthState.Idle;
         }
         catch (LicenseCheckException ex)
         {
