@@ -238,8 +238,10 @@ public sealed partial class TradeCalcViewModel : ObservableObject
         // A null error becomes empty, which keeps HasStopLocationError false.
         StopLocationError = setup.StopLocationError ?? string.Empty;
         // Precision is set before the outputs, so the display strings raised by Entry, StopLoss1
-        // and TakeProfit format with the new precision.
+        // and TakeProfit format with the new precision. Level and ATR were raised before it.
         _pricePrecision   = setup.PricePrecision;
+        OnPropertyChanged(nameof(LevelDisplay));
+        OnPropertyChanged(nameof(AtrDisplay));
         Entry             = setup.Entry;
         StopLoss1         = setup.StopLoss1;
         StopLoss2         = setup.StopLoss2;
