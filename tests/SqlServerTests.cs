@@ -108,18 +108,21 @@ public sealed class SqlServerTests(SqlServerFixture sql) : IClassFixture<SqlServ
         var (vm, log) = NewScreener();
         await vm.ScanCommand.ExecuteAsync(null);
         var link = vm.Results.Single(r => r.Ticker == "LINKUSD");
+        var levelShown = "";
+        vm.TradeCalc.PropertyChanged += (_, e) => { if (e.PropertyName == "LevelDisplay") levelShown = vm.TradeCalc.LevelDisplay; };
 
-        await vm.PickResultCommand.ExecuteAsync(link);
+        vm.SelectedResult = link; // as the grid's selection does
+        await vm.PickResultCommand.ExecutionTask!;
 
         // The scan row has no ATR or bars; the full details (Verbose 17) bring ATR 0.620 and
         // Bar1 high 14.610: entry 14.520 − 0.620 × 50 % = 14.210, stop 14.610 + 0.620 × 5 % = 14.641.
         Assert.True(vm.IsTradeCalcOpen);
-        Assert.Equal(("LINKUSD", "0.620", "14.210", "14.641"),
-            (vm.TradeCalc.Ticker, vm.TradeCalc.AtrDisplay, vm.TradeCalc.EntryDisplay, vm.TradeCalc.StopLoss1Display));
+        Assert.Equal(("LINKUSD", "14.520", "0.620", "14.210", "14.641"),
+            (vm.TradeCalc.Ticker, levelShown, vm.TradeCalc.AtrDisplay, vm.TradeCalc.EntryDisplay, vm.TradeCalc.StopLoss1Display));
         Assert.Contains("@TargetSymbol=N'LINKUSD', @Verbose=17", log.Log);
 
         vm.TradeCalc.CloseCommand.Execute(null);
-        Assert.False(vm.IsTradeCalcOpen);
+        Assert.Equal((false, null), (vm.IsTradeCalcOpen, vm.SelectedResult)); // so the same row can be picked again
     }
 
     [Fact]

@@ -27,7 +27,7 @@ public sealed partial class ScreenerViewModel : ObservableObject
         _license = license;
         _diagnostics = diagnostics;
         TradeCalc = tradeCalc;
-        TradeCalc.CloseRequested += () => IsTradeCalcOpen = false;
+        TradeCalc.CloseRequested += () => { IsTradeCalcOpen = false; SelectedResult = null; };
         RefreshServerStatusDisplay();
         RefreshLicenseTierDisplay();
     }
@@ -35,7 +35,6 @@ public sealed partial class ScreenerViewModel : ObservableObject
     public TradeCalcViewModel TradeCalc { get; }
 
     public IReadOnlyList<string> Markets { get; } = ["CRYPTO", "FOREX", "CFD", "STOCKS"];
-    public IReadOnlyList<string> Timeframes { get; } = ["D1", "H4", "H1", "M30", "M15", "M5"];
     public IReadOnlyList<string> Directions { get; } = ["ALL", "LONG", "SHORT"];
 
     /// <summary>The sidebar's models, each with its count in the last scan; ALL counts every row.</summary>
