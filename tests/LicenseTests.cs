@@ -8,14 +8,16 @@ namespace Screener.Client.Tests;
 
 public sealed class LicenseTests
 {
+    /// <summary>The licence client's handler as App.BuildServiceProvider configures it, on the given base address.</summary>
+    private static HttpClient LicenceClient(Uri baseAddress) =>
+        new(new SocketsHttpHandler { RequestHeaderEncodingSelector = (_, _) => System.Text.Encoding.UTF8 }) { BaseAddress = baseAddress };
+
     [Fact]
     public async Task The_licence_gate_shows_the_servers_refusal_and_lets_the_user_retry()
     {
         using var server = new LicenseServer(0);
         var log = new QueryDebugLogService();
-        // The handler as App.BuildServiceProvider configures it, the base address the stand-in's.
-        var handler = new SocketsHttpHandler { RequestHeaderEncodingSelector = (_, _) => System.Text.Encoding.UTF8 };
-        var license = new LicenseService(new ScreenerApiService(new HttpClient(handler) { BaseAddress = server.BaseAddress }, log));
+        var license = new LicenseService(new ScreenerApiService(LicenceClient(server.BaseAddress), log));
         var vm = new AuthViewModel(license) { LicenseKey = "SCR-1234 5678" };
 
         await vm.ConnectCommand.ExecuteAsync(null);
@@ -38,9 +40,8 @@ public sealed class LicenseTests
         silent.Start();
         try
         {
-            var handler = new SocketsHttpHandler { RequestHeaderEncodingSelector = (_, _) => System.Text.Encoding.UTF8 };
-            var http = new HttpClient(handler) { BaseAddress = new Uri($"http://{silent.LocalEndpoint}/api/") };
-            var vm = new AuthViewModel(new LicenseService(new ScreenerApiService(http, new QueryDebugLogService()))) { LicenseKey = "SCR-1234 5678" };
+            var api = new ScreenerApiService(LicenceClient(new Uri($"http://{silent.LocalEndpoint}/api/")), new QueryDebugLogService());
+            var vm = new AuthViewModel(new LicenseService(api)) { LicenseKey = "SCR-1234 5678" };
 
             var connect = vm.ConnectCommand.ExecuteAsync(null);
             Assert.True(vm.IsConnecting);
