@@ -98,6 +98,11 @@ public sealed class SqlServerTests(SqlServerFixture sql) : IClassFixture<SqlServ
         Assert.Equal("Scan failed: Login failed for user 'intruder'.", vm.StatusText);
         Assert.False(vm.IsScanning);
         Assert.Empty(vm.Results);
+
+        // A semicolon in a saved setting stays part of its value.
+        sql.SaveSettings(user: "intruder;2");
+        await vm.ScanCommand.ExecuteAsync(null);
+        Assert.Equal("Scan failed: Login failed for user 'intruder;2'.", vm.StatusText);
     }
 
     [Fact]

@@ -33,10 +33,15 @@ public sealed class ScreenerDataService : IScreenerDataService
         var settings = SettingsPersistence.Load();
         var (userId, password) = SettingsPersistence.ResolveSqlCredentials(settings);
 
-        var cs = $"Data Source={settings.SqlServer};Initial Catalog={settings.SqlDatabase};" +
-                 $"User Id={userId};Password={password};" +
-                 "Encrypt=True;TrustServerCertificate=False;Connection Timeout=25;" +
-                 "ConnectRetryCount=2;ConnectRetryInterval=10;";
+        var cs = new SqlConnectionStringBuilder(
+            "Encrypt=True;TrustServerCertificate=False;Connection Timeout=25;" +
+            "ConnectRetryCount=2;ConnectRetryInterval=10;")
+        {
+            DataSource = settings.SqlServer,
+            InitialCatalog = settings.SqlDatabase,
+            UserID = userId,
+            Password = password,
+        }.ConnectionString;
 
         // Route by market: FOREX, CFD and CRYPTO each use their own V2
         // procedure; stocks keep their original procedure.
