@@ -48,9 +48,16 @@ public sealed class DatabaseDiagnosticsService : IDatabaseDiagnosticsService
         log.Report($"[{Ts()}] {string.Format(Loc.Get("Diag_Connected"), sw.ElapsedMilliseconds)}");
 
         sw.Restart();
+        try
         {
             await using var cmd = new SqlCommand("SELECT 1", conn) { CommandTimeout = 8 };
             await cmd.ExecuteScalarAsync(ct);
+        }
+        catch (SqlException ex)
+        {
+            log.Report($"[{Ts()}] {string.Format(Loc.Get("Diag_ConnectError"), Classify(ex))}");
+            LastResponseMs = null;
+            return false;
         }
         LastResponseMs = sw.ElapsedMilliseconds;
         log.Report($"[{Ts()}] {string.Format(Loc.Get("Diag_PingResponse"), sw.ElapsedMilliseconds)}");
@@ -62,10 +69,17 @@ public sealed class DatabaseDiagnosticsService : IDatabaseDiagnosticsService
         }
 
         object? tableId = null;
+        try
         {
             await using var cmd = new SqlCommand("SELECT OBJECT_ID(@table, 'U')", conn) { CommandTimeout = 8 };
             cmd.Parameters.Add("@table", System.Data.SqlDbType.NVarChar, 300).Value = tableName;
             tableId = await cmd.ExecuteScalarAsync(ct);
+        }
+        catch (SqlException ex)
+        {
+            log.Report($"[{Ts()}] {string.Format(Loc.Get("Diag_TableReadError"), ex.Message)}");
+            log.Report($"[{Ts()}] {Loc.Get("Diag_Complete")}");
+            return false;
         }
         if (tableId is null or DBNull)
         {
