@@ -44,8 +44,7 @@ public partial class App : System.Windows.Application
         // resource would not apply.
         Resources["GridDataFontSize"] = (double)startupSettings.GridFontSize;
         Resources["GridRowHeight"] = (double)startupSettings.GridRowHeight;
-        Log.Logger = new LoggerConfiguration().WriteTo.File(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ScreenerPro", "client.log")).CreateLogger();
+        Log.Logger = new LoggerConfiguration().WriteTo.File(Path.Combine(SettingsPersistence.Dir, "client.log")).CreateLogger();
         Log.Information("Screener.Client starting");
         _services = BuildServiceProvider();
         _ = CheckForUpdatesAsync();

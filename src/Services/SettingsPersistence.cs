@@ -73,7 +73,7 @@ public static class SettingsPersistence
     /// Under the per-user ApplicationData folder, so each Windows user has a separate settings
     /// file.
     /// </summary>
-    private static readonly string Dir = Path.Combine(
+    internal static readonly string Dir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ScreenerPro");
     private static readonly string FilePath = Path.Combine(Dir, "settings.json");
     // Fallback credentials used when a user has not filled dedicated
